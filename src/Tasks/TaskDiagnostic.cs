@@ -185,7 +185,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
             {
                 Items = new List<DiagnosticStatus> { new DiagnosticStatus() { AssociatedAsset = asset.Uid,
                                               StatusTime = Clock.Now,
-                                              LastUpdateTime = Clock.Now,
+                                              LastUpdateTime = lastUpdate,
                                               Parameters = new List<Parameter>(){ new Parameter(){ Key = ((int)1).ToString() , Value = (int)status } }
 
                                             } }

@@ -18,7 +18,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Abstractions.Data
 
         IEnumerable<TEntity> GetAll();
 
-        TEntity Get(object[] keyvalues);
+        TEntity Get(params object[] keyvalues);
 
         TEntity GetOrAdd(object[] keyvalues, Func<TEntity> entityFactory);
 

@@ -91,7 +91,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Abstractions.Data
             return entity;
         }
 
-        public TEntity Get(object[] keyvalues)
+        public TEntity Get(params object[] keyvalues)
         {
             Flush(nameof(Get));
 
