@@ -15,7 +15,7 @@ void Print(string what, string message) => Console.WriteLine($"{DateTime.Now:yyy
 // The same ExternalId gets the same Uid, Id and classification Uids again.
 void Align(JsonNode asset, bool detectionUnit)
 {
-    var ids = aligned.GetOrAdd((string)asset["ExternalId"], _ => new AssetIds(Guid.NewGuid().ToString(), Interlocked.Increment(ref lastId),
+    var ids = aligned.GetOrAdd((string)asset["ExternalId"], _ => new AssetIds(Guid.NewGuid().ToString(), detectionUnit ? Interlocked.Increment(ref lastId) : 0,
         Enumerable.Range(0, 6).Select(_ => (JsonNode)Guid.NewGuid().ToString()).ToArray()));
     asset["Uid"] = ids.Uid;
     if (!detectionUnit)
