@@ -26,19 +26,19 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Network
         {
             if (strQuery == "SELECT DISTINCT id,name,LanesCnt,Lane1,Lane2,Lane3,Lane4,Lane5,Lane6,Lane7,Lane8,Lane9,Lane10,Lane11,Lane12 FROM rtms_live_view Order By id")
             {
-                DataTable dt_rtmslist = ConvertCSVtoDataTable(@"CSV\rtms_live_view.csv");
+                DataTable dt_rtmslist = ConvertCSVtoDataTable(@"CSV/rtms_live_view.csv");
                 // ToTable with distinct=true removes duplicate rows, standing in for SELECT
                 // DISTINCT.
                 return dt_rtmslist.DefaultView.ToTable(true, new string[] { "id", "name", "LanesCnt", "Lane1", "Lane2", "Lane3", "Lane4", "Lane5", "Lane6", "Lane7", "Lane8", "Lane9", "Lane10", "Lane11", "Lane12" });
             }
-            else if (strQuery == "SELECT DISTINCT id,enabled,State,lastUpdate FROM rivercomm.rtms_live_view")
+            else if (strQuery == "SELECT DISTINCT id,enabled,State,lastUpdate FROM rtms_live_view")
             {
-                DataTable dt_ComStates = ConvertCSVtoDataTable(@"CSV\rtms_live_view.csv");
+                DataTable dt_ComStates = ConvertCSVtoDataTable(@"CSV/rtms_live_view.csv");
                 return dt_ComStates.DefaultView.ToTable(true, new string[] { "id", "enabled", "State", "lastUpdate" });
             }
-            else if (strQuery.Contains("SELECT * FROM rivercomm.rtmsdata WHERE date"))
+            else if (strQuery.Contains("SELECT * FROM rtmsdata WHERE date"))
             {
-                DataTable dt_Measurement = ConvertCSVtoDataTable(@"CSV\rtmsdata.csv");
+                DataTable dt_Measurement = ConvertCSVtoDataTable(@"CSV/rtmsdata.csv");
                 // Keeps everything from "date" onward as a DataTable filter, e.g. "... WHERE date
                 // > '...'" becomes "date > '...'"; the remainder must be valid DataColumn
                 // expression syntax.
@@ -57,7 +57,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Network
             }
             else if (strQuery.Contains("SELECT DISTINCT id,State FROM rivercomm.rtms_live_view where id"))
             {
-                DataTable dt_RtmsLiveView_States = ConvertCSVtoDataTable(@"CSV\rtms_live_view.csv");
+                DataTable dt_RtmsLiveView_States = ConvertCSVtoDataTable(@"CSV/rtms_live_view.csv");
                 dt_RtmsLiveView_States = dt_RtmsLiveView_States.DefaultView.ToTable(true, new string[] { "id", "State" });
                 // Skips the first "id" (in the column list) and filters from the second one, in
                 // the WHERE clause.

@@ -9,6 +9,7 @@ using Braroro.Elvovia.TC.Libs.Abstractions.Extensions;
 using Braroro.Elvovia.TC.Libs.DataModels;
 using Braroro.Elvovia.TC.Libs.Messaging;
 using Braroro.Elvovia.TC.Libs.MicroserviceChassis;
+using Braroro.Elvovia.TC.Omnia.RtmsAdapter.Config;
 using Braroro.Elvovia.TC.Omnia.RtmsAdapter.Network;
 using Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks;
 using Microsoft.Extensions.Configuration;
@@ -29,12 +30,17 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tests
         public readonly RecordingBroker Broker = new RecordingBroker();
         public readonly IHost Host;
 
-        public Adapter(params (string Key, string Value)[] settings)
+        public Adapter(params (string Key, string Value)[] settings) : this(null, settings)
+        {
+        }
+
+        public Adapter(Action<IServiceCollection> replace, params (string Key, string Value)[] settings)
         {
             File.Delete("rtms.db");
             Host = ServiceProgram.CreateHostBuilder(DependencyFactory.Instance)
                 .ConfigureAppConfiguration(config => config.AddInMemoryCollection(settings.ToDictionary(s => s.Key, s => s.Value)))
                 .ConfigureServices(services => services.AddSingleton<IMessageBroker>(Broker))
+                .ConfigureServices(services => replace?.Invoke(services))
                 .Build();
             Sql("DELETE FROM rtms_live_view");
             Sql("DELETE FROM rtmsdata");
@@ -45,7 +51,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tests
 
         public T Task<T>() where T : TaskBase => Host.Services.GetServices<IHostedService>().OfType<T>().Single();
 
-        public void Sql(string sql) => Assert.NotNull(Get<IMySqlDataLink>().ExecuteQuery(sql));
+        public void Sql(string sql) => Assert.NotNull(new MySqlDataLink(Get<IMySqlClientConfig>()).ExecuteQuery(sql));
 
         /// <summary>
         /// Five rows ending at the period end, in lane (zone + 1), each with its volume as class 0.
