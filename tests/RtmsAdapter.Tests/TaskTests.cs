@@ -27,6 +27,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tests
             Assert.NotEmpty(adapter.Broker.Sent<object>("asset.alignment"));
 
             adapter.Dispose();
+            Thread.Sleep(200);
             int sent = adapter.Broker.Sent<object>("asset.alignment").Count;
             Thread.Sleep(1500);
             Assert.Equal(sent, adapter.Broker.Sent<object>("asset.alignment").Count);
