@@ -9,5 +9,6 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Config
     public class OmniaServerRestClientConfig : IOmniaServerRestClientConfig
     {
         public string OmniaRestEndpoint { get; set; }
+        public string Token { get; set; }
     }
 }

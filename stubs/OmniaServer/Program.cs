@@ -56,7 +56,7 @@ app.MapGet("/queues/{name}", (string name) =>
 
 app.MapPost("/api/{assetPath}/{uid}/alarms", async (string assetPath, string uid, HttpRequest request) =>
 {
-    Print($"alarms of {assetPath}/{uid}", await new StreamReader(request.Body).ReadToEndAsync());
+    Print($"alarms of {assetPath}/{uid}{request.QueryString}", await new StreamReader(request.Body).ReadToEndAsync());
     return Results.Ok();
 });
 
