@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
 using Braroro.Elvovia.TC.Libs.Abstractions.Util;
@@ -26,6 +27,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Abstractions.Data
         private readonly ITimerFactory timerFactory;
         private ITimer timerFlush;
         private readonly List<TEntity> buffer = new List<TEntity>();
+        private readonly object flushSync = new object();
 
         public Repository(IDbContextFactory<RtmsContext> contextFactory, ITimerFactory timerFactory)
         {
@@ -48,11 +50,14 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Abstractions.Data
             if (buffer.Count >= FlushMaxRows)
                 Flush("MaxRows");
 
-            // The timer starts on the first add only; this check is not locked.
-            if (timerFlush == null)
+            // The timer starts on the first add only.
+            lock (buffer)
             {
-                timerFlush = timerFactory.CreateInstance(state => { Flush("Timer"); }, FlushPeriod);
-                timerFlush.Start();
+                if (timerFlush == null)
+                {
+                    timerFlush = timerFactory.CreateInstance(state => { Flush("Timer"); }, FlushPeriod);
+                    timerFlush.Start();
+                }
             }
         }
 
@@ -132,34 +137,56 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Abstractions.Data
 
         /// <summary>
         /// Snapshots and empties the buffer under the lock, then saves outside it so adds are not
-        /// blocked during the write.
+        /// blocked during the write. One flush runs at a time, so a read waits for the rows that
+        /// another flush is still saving.
         /// </summary>
         private void Flush(object sender)
         {
-            TEntity[] entitiesNotFlushed;
-            lock (buffer)
+            lock (flushSync)
             {
-                if (!buffer.Any())
-                    return;
+                TEntity[] entitiesNotFlushed;
+                lock (buffer)
+                {
+                    if (!buffer.Any())
+                        return;
 
-                entitiesNotFlushed = buffer.ToArray();
-                buffer.Clear();
-            }
+                    entitiesNotFlushed = buffer.ToArray();
+                    buffer.Clear();
+                }
 
-            try
-            {
-                using var context = contextFactory.GetDbContext();
-                context.AddRange(entitiesNotFlushed);
-                context.SaveChanges();
+                try
+                {
+                    using var context = contextFactory.GetDbContext();
+                    context.AddRange(entitiesNotFlushed);
+                    context.SaveChanges();
 
-                Logger.Debug($"{typeof(TEntity).Name} - {sender} flush from buffer to repository");
-            }
-            catch (Exception ex)
-            {
-                // On failure the rows return to the buffer for the next flush; this re-add is
-                // outside the lock, and a duplicate key fails every later flush.
-                buffer.AddRange(entitiesNotFlushed);
-                Logger.Error($"{typeof(TEntity).Name} - {sender}: {ex.Message}", ex);
+                    Logger.Debug($"{typeof(TEntity).Name} - {sender} flush from buffer to repository");
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error($"{typeof(TEntity).Name} - {sender}: {ex.Message}", ex);
+                    // The rows are then saved one by one: a row that breaks a constraint, such as
+                    // a key already taken, is dropped; the rows that still fail return to the
+                    // buffer for the next flush.
+                    foreach (var entity in entitiesNotFlushed)
+                    {
+                        try
+                        {
+                            using var context = contextFactory.GetDbContext();
+                            context.Add(entity);
+                            context.SaveChanges();
+                        }
+                        catch (DbUpdateException e) when ((e.InnerException as SqliteException)?.SqliteErrorCode == 19)
+                        {
+                            Logger.Error($"{typeof(TEntity).Name} - {sender}: {e.InnerException.Message}", e);
+                        }
+                        catch (Exception)
+                        {
+                            lock (buffer)
+                                buffer.Add(entity);
+                        }
+                    }
+                }
             }
         }
     }
