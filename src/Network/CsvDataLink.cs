@@ -63,8 +63,8 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Network
                 // the WHERE clause.
                 strQuery = strQuery.Substring(strQuery.IndexOf("id", strQuery.IndexOf("id") + 1), strQuery.Length - strQuery.IndexOf("id", strQuery.IndexOf("id") +1));
                 DataRow[] dr_Results = dt_RtmsLiveView_States.Select(strQuery);
-                // No empty check here: a filter matching no rows throws from CopyToDataTable.
-                return dr_Results.CopyToDataTable();
+                // CopyToDataTable throws on an empty array, hence the explicit empty table.
+                return dr_Results.Length > 0 ? dr_Results.CopyToDataTable() : new DataTable();
             }
             return null;
         }

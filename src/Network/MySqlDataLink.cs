@@ -83,8 +83,8 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Network
                 try
                 {
                     m_cmd.CommandText = strQuery;
-                    // The connection is opened and closed per query; on an exception before Close
-                    // it stays open and the next Open throws.
+                    // The connection is opened and closed per query, and closed as well when the
+                    // query fails.
                     m_mysqlconn.Open();
                     using (var reader = m_cmd.ExecuteReader())
                     {
@@ -101,6 +101,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Network
                     Logger.Info(strQuery);
                     Logger.Warn(ex);
                     Result = null;
+                    m_mysqlconn?.Close();
                 }
             }
             return Result;

@@ -87,9 +87,9 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
                 if (lastRun != DateTime.MinValue)
                 {
                     // Fires only when more than one 5-minute slot passed since the previous run.
-                    // Example: lastRun 10:00, saved 10:15 gives 15 minutes, so the slots 10:00,
-                    // 10:05 and 10:10 are queued for recovery; the current slot 10:15 is handled
-                    // by the loop below.
+                    // Example: lastRun 10:00, saved 10:15 gives 15 minutes, so the slots 10:05
+                    // and 10:10 are queued for recovery; the previous run handled 10:00, and the
+                    // current slot 10:15 is handled by the loop below.
                     if ((saved - lastRun).TotalMinutes > 5)
                     {
                         RecoverMissingPeriods(lastRun, saved);
@@ -108,8 +108,8 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
                         // A period counts as complete only when every detector of the unit has
                         // exactly five rows; with 3 detectors that is 15 rows. Any other count,
                         // more or fewer, raises the alarm and queues the period instead of
-                        // publishing partial data.
-                        if (measuresDataTable.Rows.Count == (numberOfExpectedMeasures * numberOfDetectors))
+                        // publishing partial data, and so does a query that failed.
+                        if (measuresDataTable?.Rows.Count == (numberOfExpectedMeasures * numberOfDetectors))
                         {
                             new List<List<Measurement>>
                             {
@@ -171,10 +171,11 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
 
             foreach (Asset detectionUnit in detectionunitsCache)
             {
-                // The loop walks 5-minute steps starting at lastRun and stops before saved, so
-                // saved itself is never queued here. Each detection unit gets one entry per step,
-                // and the total counts attempted slots, including ones already queued.
-                for (var missingPeriod = lastRun; missingPeriod < saved; missingPeriod = missingPeriod.AddMinutes(5))
+                // The loop walks 5-minute steps starting after lastRun, which the previous run
+                // handled, and stops before saved, so saved itself is never queued here. Each
+                // detection unit gets one entry per step, and the total counts attempted slots,
+                // including ones already queued.
+                for (var missingPeriod = lastRun.AddMinutes(5); missingPeriod < saved; missingPeriod = missingPeriod.AddMinutes(5))
                 {
                     totalPendingToRecover = totalPendingToRecover + 1;
                     if (measureNotFoundRepository.Get(new object[] { detectionUnit.Id, missingPeriod }) == null)
@@ -453,6 +454,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
                             Logger.Info($"Measure ({measureNotFound}) found to be recovered");
 
                             int recovered = 0;
+                            bool failed = false;
                             new List<List<Measurement>>()
                             {
                                 GetNotClassifiedMeasurementToSend(measureNotFound.TimeStamp, measureNotFound.ExternalId, measuresPerVD),
@@ -469,9 +471,9 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
                                         {
                                             Logger.Warn($"Cannot send recovered measurement to topic - trying to recover later");
                                             // This return only leaves the current lambda. Another
-                                            // batch for the same slot may still be sent, and if
-                                            // any batch was sent the slot is deleted, so a failed
-                                            // batch is not retried.
+                                            // batch for the same slot may still be sent, but the
+                                            // slot stays queued and both are sent on a later pass.
+                                            failed = true;
                                             return;
                                         }
 
@@ -482,10 +484,10 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
                                     }
                                 }
                             });
-                            // The entry is removed only when at least one batch was sent. Slots
-                            // that are still incomplete stay queued until they age out of the
-                            // window.
-                            if (recovered > 0)
+                            // The entry is removed only when at least one batch was sent and none
+                            // failed. Slots that are still incomplete stay queued until they age
+                            // out of the window.
+                            if (recovered > 0 && !failed)
                             {
                                 measureNotFoundRepository.Delete(measureNotFound);
                             }

@@ -34,6 +34,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tests
                 adapter.Broker.Sent<DiagnosticStatusCollection>("diagnostic.status").Select(c => $"{c.Items[0].AssociatedAsset} {c.Items[0].Parameters[0].Value}"));
             // The row at the period's start belongs to the period before.
             Assert.Equal(new[] { 15.0, 50, 4 }, adapter.Broker.Sent<MeasurementCollection>("measurements.live")[0].Items.Single().Samples.Select(s => s.Value));
+            Assert.Empty(new CsvDataLink().ExecuteQuery("SELECT DISTINCT id,State FROM rivercomm.rtms_live_view where id = '9'").Rows);
         }
     }
 }

@@ -8,9 +8,12 @@ using System.Threading;
 using Braroro.Elvovia.TC.Libs.DataModels;
 using Braroro.Elvovia.TC.Libs.StatusMap;
 using Braroro.Elvovia.TC.Omnia.RtmsAdapter.Abstractions.Data;
+using Braroro.Elvovia.TC.Omnia.RtmsAdapter.Config;
 using Braroro.Elvovia.TC.Omnia.RtmsAdapter.Data.Models;
+using Braroro.Elvovia.TC.Omnia.RtmsAdapter.Network;
 using Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks;
 using Braroro.Elvovia.TC.Omnia.RtmsAdapter.WorkerService;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -62,6 +65,8 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tests
             adapter.Rows(1, 1, end, (5, 60, 4), (5, 70, 4), (5, 80, 5), (5, 90, 5), (5, 100, 4.5));
             adapter.Rows(2, 0, end, (5, 60, 4), (5, 70, 4), (5, 80, 5), (5, 90, 5));
             var task = adapter.Task<TaskMeasurement>();
+            // A failed query leaves the task's connection usable.
+            Assert.Null(Adapter.Field<IMySqlDataLink>(task, "mySqlDataLink").ExecuteQuery("SELECT * FROM no_such_table"));
 
             Adapter.Tick(task);
 
@@ -81,6 +86,20 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tests
         }
 
         [Fact]
+        public void PeriodWhoseRowsCannotBeReadIsQueued()
+        {
+            using var adapter = new Adapter(services => services.AddTransient<IMySqlDataLink>(_ =>
+                new MySqlDataLink(new MySqlClientConfig { Server = "localhost", Username = "rtms", Password = "wrong", DatabaseName = "rivercomm" })));
+            adapter.Get<IStatusMap>().Assets = new List<Asset> { Adapter.Unit(1, 1) };
+            var task = adapter.Task<TaskMeasurement>();
+
+            Adapter.Tick(task);
+
+            Assert.Equal(1, Adapter.Field<IRepository<MeasureNotFoundDb>>(task, "measureNotFoundRepository").GetAll().Single().DetectionUnitId);
+            Assert.True(adapter.Get<IAlarmService>().GetCurrentAlarms()["uid-1"][AlarmType.LastMeasurementNotFound]);
+        }
+
+        [Fact]
         public void SlotsSkippedSinceTheLastRunAreQueued()
         {
             using var adapter = new Adapter();
@@ -91,7 +110,8 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tests
 
             Adapter.Tick(task);
 
-            Assert.Equal(new[] { -15, -10, -5 }, Adapter.Field<IRepository<MeasureNotFoundDb>>(task, "measureNotFoundRepository").GetAll().Select(m => (int)(m.TimeStamp - end).TotalMinutes).OrderBy(m => m));
+            // The slot of the last run was handled by that run.
+            Assert.Equal(new[] { -10, -5 }, Adapter.Field<IRepository<MeasureNotFoundDb>>(task, "measureNotFoundRepository").GetAll().Select(m => (int)(m.TimeStamp - end).TotalMinutes).OrderBy(m => m));
             Assert.Equal(end.ToString("yyyyMMdd-HHmm"), adapter.Get<IRepository<ConfigDB>>().Get("LastRun").Value);
         }
 
@@ -155,12 +175,12 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tests
                 while (listener.IsListening)
                 {
                     var context = listener.GetContext();
-                    posts.Add($"{context.Request.Url.AbsolutePath} {new StreamReader(context.Request.InputStream).ReadToEnd()}");
+                    posts.Add($"{context.Request.Url.PathAndQuery} {new StreamReader(context.Request.InputStream).ReadToEnd()}");
                     context.Response.StatusCode = status;
                     context.Response.Close();
                 }
             });
-            using var adapter = new Adapter(("OmniaServerRestClientConfig:OmniaRestEndpoint", $"http://localhost:{port}/api/"));
+            using var adapter = new Adapter(("OmniaServerRestClientConfig:OmniaRestEndpoint", $"http://localhost:{port}/api/"), ("OmniaServerRestClientConfig:Token", "a&b"));
             var task = adapter.Task<TaskAlarm>();
             var alarmService = adapter.Get<IAlarmService>();
             alarmService.SetAlarm("uid-9", AlarmType.DetectionUnitOff, false);
@@ -177,7 +197,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tests
             Assert.Equal(posts[0], posts[1].Replace(posts[1].Substring(posts[1].IndexOf("StartTime")), posts[0].Substring(posts[0].IndexOf("StartTime"))));
             var raised = JsonConvert.DeserializeObject<Rest.Model.AlarmCollection>(posts[1].Split(' ', 2)[1]).Alarms.Single();
             var cleared = JsonConvert.DeserializeObject<Rest.Model.AlarmCollection>(posts[2].Split(' ', 2)[1]).Alarms.Single();
-            Assert.StartsWith("/api/detectionunits/uid-9/alarms ", posts[2]);
+            Assert.StartsWith("/api/detectionunits/uid-9/alarms?token=a%26b ", posts[2]);
             Assert.Equal(("DetectionUnitDisconnetted", "1", true, false), (raised.Type, raised.Code, raised.StartTime != null, raised.EndTime != null));
             Assert.Equal(("DetectionUnitDisconnetted", false, true), (cleared.Type, cleared.StartTime != null, cleared.EndTime != null));
         }
@@ -194,6 +214,13 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tests
             Assert.Single(adapter.Get<IRepository<ConfigDB>>().GetAll());
             Assert.Single(repository.Clear());
             Assert.Empty(repository.GetAll());
+
+            // A row whose key is taken is dropped, and does not hold back the rows after it.
+            repository.Add(new ConfigDB { Key = "Key", Value = "First" });
+            repository.Add(new ConfigDB { Key = "Key", Value = "Second" });
+            Assert.Equal("First", repository.Get("Key").Value);
+            repository.Add(new ConfigDB { Key = "Other", Value = "Value" });
+            Assert.Equal(2, repository.GetAll().Count());
         }
     }
 }
