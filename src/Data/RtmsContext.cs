@@ -11,7 +11,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Data
 	/// </summary>
 	public class RtmsContext : DbContext
 	{
-		public DbSet<MeasureNotFoundDb> MarksmanMeasures { get; set; }
+		public DbSet<MeasureNotFoundDb> MeasuresNotFound { get; set; }
 		
 		protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
 		{
