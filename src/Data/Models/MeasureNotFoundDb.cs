@@ -1,13 +1,12 @@
 using System;
 using Braroro.Elvovia.TC.Omnia.RtmsAdapter.Abstractions.Data.Models;
-using Abstractions_Data = Braroro.Elvovia.TC.Omnia.RtmsAdapter.Abstractions.Data;
 
 namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Data.Models
 {
 	/// <summary>
 	/// Marks a measurement missing for a unit at a time; keyed by unit and timestamp.
 	/// </summary>
-	public class MeasureNotFoundDb : IMeasureNotFoundDb, Abstractions_Data.IPersistenceEntity
+	public class MeasureNotFoundDb : IMeasureNotFoundDb, Abstractions.Data.IPersistenceEntity
 	{
 		public int DetectionUnitId { get; set; }
 		public DateTime TimeStamp { get; set; }
