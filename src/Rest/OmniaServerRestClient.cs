@@ -40,7 +40,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Rest
                     var stringb = new StringContent(JsonConvert.SerializeObject(alarm), Encoding.UTF8, "application/json");
                     // The relative path has no leading slash, so it is appended under the base
                     // address, giving ".../lprunits/{guid}/alarms?token={Token}".
-                    HttpResponseMessage response = await client.PostAsync(assetGuid + "/" + "alarms?token=" + Uri.EscapeDataString(this.omniaServerRestClientConfig.Token), stringb);
+                    HttpResponseMessage response = await client.PostAsync(assetGuid + "/alarms?token=" + Uri.EscapeDataString(this.omniaServerRestClientConfig.Token), stringb);
                     // Any non-success status becomes an exception, so callers see transport errors
                     // and rejected posts the same way.
                     if (!response.IsSuccessStatusCode)

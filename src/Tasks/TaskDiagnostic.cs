@@ -186,7 +186,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
                 Items = new List<DiagnosticStatus> { new DiagnosticStatus() { AssociatedAsset = asset.Uid,
                                               StatusTime = Clock.Now,
                                               LastUpdateTime = lastUpdate,
-                                              Parameters = new List<Parameter>(){ new Parameter(){ Key = ((int)1).ToString() , Value = (int)status } }
+                                              Parameters = new List<Parameter>(){ new Parameter(){ Key = "1", Value = (int)status } }
 
                                             } }
             };

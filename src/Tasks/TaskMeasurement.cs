@@ -296,7 +296,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
                                 Accuracy = 100
                             };
 
-                            classification.Samples.AddRange(new List<Sample> { sample });
+                            classification.Samples.Add(sample);
 
                             measurement.Classifications.Add(classification);
                         }
@@ -380,7 +380,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
             int sumValueWeights = 0;
             for (int i = 0; i < values.Count; i++)
             {
-                sumValueWeights = sumValueWeights + (int)Math.Floor(values[i] * 1.0) * weights[i];
+                sumValueWeights = sumValueWeights + values[i] * weights[i];
             }
 
             return (double)sumValueWeights / sumWeights;
@@ -403,7 +403,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
 
             // Occupancy is rounded to a whole percent, with halves rounded away from zero: 12.5
             // becomes 13.
-            return Math.Round(((double)sumValueWeights) / sumWeights, MidpointRounding.AwayFromZero);
+            return Math.Round(sumValueWeights / sumWeights, MidpointRounding.AwayFromZero);
         }
         #endregion GetNotClassifiedMeasurementToSend
 
