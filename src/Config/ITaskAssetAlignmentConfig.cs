@@ -3,7 +3,7 @@ using Braroro.Elvovia.TC.Libs.Abstractions.Util;
 namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Config
 {
     /// <summary>
-    /// Defines AssetAlignment task configurationa.
+    /// Defines AssetAlignment task configuration.
     /// </summary>
     public interface ITaskAssetAlignmentConfig
     {

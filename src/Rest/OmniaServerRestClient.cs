@@ -37,10 +37,10 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Rest
                     client.BaseAddress = new Uri(this.omniaServerRestClientConfig.OmniaRestEndpoint + assetPath + "/");
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                    var stringb = new StringContent(JsonConvert.SerializeObject(alarm), Encoding.UTF8, "application/json");
+                    var content = new StringContent(JsonConvert.SerializeObject(alarm), Encoding.UTF8, "application/json");
                     // The relative path has no leading slash, so it is appended under the base
                     // address, giving ".../lprunits/{guid}/alarms?token={Token}".
-                    HttpResponseMessage response = await client.PostAsync(assetGuid + "/alarms?token=" + Uri.EscapeDataString(this.omniaServerRestClientConfig.Token), stringb);
+                    HttpResponseMessage response = await client.PostAsync(assetGuid + "/alarms?token=" + Uri.EscapeDataString(this.omniaServerRestClientConfig.Token), content);
                     // Any non-success status becomes an exception, so callers see transport errors
                     // and rejected posts the same way.
                     if (!response.IsSuccessStatusCode)

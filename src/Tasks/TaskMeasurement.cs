@@ -430,7 +430,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
 
                 Logger.Info($"{measurementNotFounds.Where(m => m.TimeStamp >= lowerBound).Count()} measures possibly to recover");
 
-                int totalRecoverd = 0;
+                int totalRecovered = 0;
 
                 // One query loads the whole recovery window, and each queued slot then filters
                 // this table in memory with the same (end - 5 min, end] bounds used by the live
@@ -479,7 +479,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
 
                                         Logger.Info($"Measure ({measureNotFound}) recovered");
 
-                                        totalRecoverd++;
+                                        totalRecovered++;
                                         recovered++;
                                     }
                                 }
@@ -495,7 +495,7 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
                     }
                 }
 
-                Logger.Info($"Total measures recovered: {totalRecoverd}");
+                Logger.Info($"Total measures recovered: {totalRecovered}");
 
                 // delete all measures that are too old
                 measureNotFoundRepository.Delete(measurementNotFounds.Where(m => m.TimeStamp < lowerBound));
@@ -511,13 +511,13 @@ namespace Braroro.Elvovia.TC.Omnia.RtmsAdapter.Tasks
         private DateTime GetLastRun()
         {
             // Read last run from persitent storage
-            var configDBoject = configRepository.Get("LastRun");
+            var configDBObject = configRepository.Get("LastRun");
 
-            if (configDBoject != null)
+            if (configDBObject != null)
             {
                 // Stored at minute precision in the "yyyyMMdd-HHmm" format. DateTime.MinValue
                 // means no earlier run, and in that case gap recovery is skipped.
-                return DateTime.ParseExact(configDBoject.Value, "yyyyMMdd-HHmm", CultureInfo.InvariantCulture);
+                return DateTime.ParseExact(configDBObject.Value, "yyyyMMdd-HHmm", CultureInfo.InvariantCulture);
             }
 
             return DateTime.MinValue;
